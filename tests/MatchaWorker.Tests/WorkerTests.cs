@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Threading;
 using Xunit;
 
 public class WorkerTests
@@ -40,6 +41,7 @@ public class WorkerTests
         Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
         Assert.Equal(1, BitConverter.ToInt16(wav, 22));
         Assert.Equal(16000, BitConverter.ToInt32(wav, 24));
+        Assert.Equal(32000, BitConverter.ToInt32(wav, 28));
         Assert.Equal(16, BitConverter.ToInt16(wav, 34));
         int data = BitConverter.ToInt32(wav, 40);
         Assert.Equal(wav.Length - 44, data);
@@ -99,6 +101,7 @@ public class WorkerTests
         worker.Speak(1, Order);
         worker.Next("audio");
         worker.Send(Play(2));
+        Thread.Sleep(500);
         worker.Send("{\"op\":\"cancel\"}");
         AssertDone(worker.Next(), 1, true, true, false);
 
