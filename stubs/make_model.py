@@ -47,7 +47,7 @@ model("model-steps-3.onnx", [
    {"embedding": rng.standard_normal((len(chars) + 3, MELS)).astype(np.float32),
     "two": np.array([2], np.int64), "repeats": np.array([1, 1, FRAMES, 1], np.int64),
     "shape": np.array([1, -1, MELS], np.int64)},
-   {"sample_rate": 16000, "n_speakers": 1, "use_eos_bos": 0, "pad_id": 0, "voice": "zh en-us", "model_type": "matcha-tts"})
+   {"sample_rate": 16000, "n_speakers": 1, "use_eos_bos": 0, "pad_id": 0, "voice": "zh en-us"})
 
 # Vocoder: magnitude and phase of each STFT bin are linear maps of the mel frame.
 def projection(name, weight, op):

@@ -28,10 +28,10 @@ public sealed class Worker : IDisposable
         process.StandardInput.Flush();
     }
 
-    public void Speak(int id, string text, bool includeWave = false, long expiresIn = 60000, int sid = 0)
+    public void Speak(int id, string text, bool includeWave = false, long expiresIn = 60000)
     {
         long expires = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + expiresIn;
-        Send(new JsonObject { ["op"] = "speak", ["id"] = id, ["sid"] = sid, ["text"] = text, ["expires"] = expires, ["includeWave"] = includeWave }.ToJsonString());
+        Send(new JsonObject { ["op"] = "speak", ["id"] = id, ["sid"] = 0, ["text"] = text, ["expires"] = expires, ["includeWave"] = includeWave }.ToJsonString());
     }
 
     // The next event, or null once the worker has closed its output.

@@ -45,13 +45,14 @@ public class WorkerTests
         Assert.Equal(16, BitConverter.ToInt16(wav, 34));
         int data = BitConverter.ToInt32(wav, 40);
         Assert.Equal(wav.Length - 44, data);
-        Assert.Equal(data * 1000L / 32000, (long)audio["durationMs"]);
+        long duration = data * 1000L / 32000;
+        Assert.Equal(duration, (long)audio["durationMs"]);
 
         worker.Speak(2, Order);
         AssertDone(worker.Next(), 1, true, true, false);
         audio = worker.Next("audio");
         Assert.Null(audio["wav"]);
-        Assert.NotEqual(data * 1000L / 32000, (long)audio["durationMs"]);
+        Assert.NotEqual(duration, (long)audio["durationMs"]);
     }
 
     [Fact]
