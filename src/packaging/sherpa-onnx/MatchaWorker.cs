@@ -136,7 +136,7 @@ static class MatchaWorker
             Stopwatch uptime = Stopwatch.StartNew(); engine = Create(); Send(new { op = "ready", ms = uptime.ElapsedMilliseconds });
             foreach (Job job in queue.GetConsumingEnumerable())
             {
-                bool paused = false;
+                bool played = false;
                 try
                 {
                     if (Stale(job)) { Send(new { op = "done", id = job.id, ok = true, stale = true }); continue; }
@@ -161,18 +161,18 @@ static class MatchaWorker
                         lock (gate)
                         {
                             if (Stale(job)) { Send(new { op = "done", id = job.id, ok = true, stale = true }); continue; }
-                            player = current; paused = true; current.Play();
+                            player = current; played = true; current.Play();
                             Send(new { op = "playing", id = job.id });
                         }
                         job.signal.Reset();
                         if (!Stale(job)) job.signal.WaitOne((int)Math.Min(40000, duration + 100));
                         lock (gate) { current.Stop(); player = null; }
                     }
-                    Send(new { op = "done", id = job.id, ok = duration <= 40000, played = paused });
+                    Send(new { op = "done", id = job.id, ok = duration <= 40000, played = played });
                 }
                 catch
                 {
-                    Send(new { op = "done", id = job.id, ok = false, played = paused });
+                    Send(new { op = "done", id = job.id, ok = false, played = played });
                 }
                 finally { lock (gate) { if (active == job) active = null; player = null; job.signal.Dispose(); } }
             }
